@@ -259,10 +259,10 @@ namespace ZENTAVEL
 
 
 				BELMEVELBaseDirectory = System.Reflection.Assembly.GetExecutingAssembly().Location;
-				BELMEVELBaseDirectory = BELMEVELBaseDirectory.Substring(0,BELMEVELBaseDirectory.LastIndexOf("\\")); // C:/RND700/BASE/ManagedAssemblies
-				BELMEVELBaseDirectory = System.IO.Directory.GetParent(BELMEVELBaseDirectory).ToString() + "\\";
-				BELMEVELBaseControlsDirectory = BELMEVELBaseDirectory + "Controls\\";
-				BELMEVELBaseManagedAssemblies = BELMEVELBaseDirectory + "ManagedAssemblies\\";
+				BELMEVELBaseDirectory = BELMEVELBaseDirectory.Substring(0,BELMEVELBaseDirectory.LastIndexOf(Path.DirectorySeparatorChar)); // C:/RND700/BASE/ManagedAssemblies
+				BELMEVELBaseDirectory = System.IO.Directory.GetParent(BELMEVELBaseDirectory).ToString() + Path.DirectorySeparatorChar;
+				BELMEVELBaseControlsDirectory = BELMEVELBaseDirectory + "Controls" + Path.DirectorySeparatorChar;
+				BELMEVELBaseManagedAssemblies = BELMEVELBaseDirectory + "ManagedAssemblies" + Path.DirectorySeparatorChar;
 
 				System.AppDomain.CurrentDomain.AssemblyResolve +=new ResolveEventHandler(CurrentDomain_AssemblyResolve);
 			}
