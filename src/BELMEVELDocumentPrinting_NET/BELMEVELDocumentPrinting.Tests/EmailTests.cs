@@ -66,8 +66,11 @@ namespace ZENTAVEL.Tests
             Process oServer = Process.Start(new ProcessStartInfo("/usr/bin/python3", "-m aiosmtpd -n -l 127.0.0.1:" + iPort + " -c aiosmtpd.handlers.Mailbox " + sMaildir) { UseShellExecute = false });
             try
             {
-                for (int i = 0; i < 100 && !Directory.Exists(sMaildir); i++)
-                    Thread.Sleep(100);
+                for (int i = 0; i < 100; i++)
+                {
+                    try { new TcpClient("127.0.0.1", iPort).Close(); break; }
+                    catch (SocketException) { Thread.Sleep(100); }
+                }
                 string sFirst = Path.GetTempFileName(), sSecond = Path.GetTempFileName();
                 EmailExport.CloudEmail.IsOffice365 = true;
                 EmailExport.CloudEmail.Account = "printing@example.com";
