@@ -78,11 +78,12 @@ namespace ZENTAVEL.Tests
                 EmailExport.CloudEmail.Port = iPort;
                 EmailExport.CloudEmail.Ssl = false;
 
-                Helper.SendEmail(string.Empty, "a@example.com;b@example.com;", "c@example.com", string.Empty, "Invoice 000123", string.Empty, new string[] { sFirst, sSecond }, false, true);
+                Helper.SendEmail(string.Empty, "a@example.com;b@example.com;", "c@example.com", "d@example.com", "Invoice 000123", string.Empty, new string[] { sFirst, sSecond }, false, true);
 
                 string sMessage = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(sMaildir, "new"))));
                 Assert.Contains("To: a@example.com, b@example.com", sMessage);
                 Assert.Contains("Cc: c@example.com", sMessage);
+                Assert.Contains("X-RcptTo: a@example.com, b@example.com, c@example.com, d@example.com", sMessage);
                 Assert.Contains("Subject: Invoice 000123", sMessage);
                 Assert.Contains("filename=" + Path.GetFileName(sFirst), sMessage);
                 Assert.Contains("filename=" + Path.GetFileName(sSecond), sMessage);

@@ -53,6 +53,10 @@ namespace ZENTAVEL.Tests
             Assert.True(Helper.GetXmlAttrValue(oItem, "On", true, false));
             Assert.Equal(42, Helper.GetXmlAttrValue(oItem, "Count", true, 0));
             Assert.Equal("A1", Helper.GetXmlAttrValue(oItem, "Code", true, string.Empty));
+            Assert.Equal(7, Helper.GetXmlAttrValue(oItem, "Absent", false, 7));
+            Assert.Equal("none", Helper.GetXmlAttrValue(oItem, "Absent", false, "none"));
+            Assert.True(Helper.GetXmlAttrValue(oItem, "Absent", false, true));
+            Assert.Equal("Invalid XML document.  'Absent' value is missing.", Assert.Throws<Exception>(() => Helper.GetXmlAttrValue(oItem, "Absent", true, 0)).Message);
         }
 
         [Fact]

@@ -153,10 +153,11 @@ namespace ZENTAVEL
         {
             try
             {
-                if (aNode == null & FailIfNull)
+                XmlNode aAttr = (aNode == null) ? null : aNode.Attributes.GetNamedItem(AttrName);
+                if (aAttr == null & FailIfNull)
                     throw new Exception( string.Format("Invalid XML document.  '{0}' value is missing.", AttrName));
 
-                return (aNode == null) ? DefaultValue : System.Convert.ToInt32(aNode.Attributes.GetNamedItem(AttrName).Value.Trim());
+                return (aAttr == null) ? DefaultValue : System.Convert.ToInt32(aAttr.Value.Trim());
             }
             catch
             {
@@ -168,11 +169,12 @@ namespace ZENTAVEL
         {
             try
             {
-                if (aNode == null & FailIfNull)
+                XmlNode aAttr = (aNode == null) ? null : aNode.Attributes.GetNamedItem(AttrName);
+                if (aAttr == null & FailIfNull)
                     throw new Exception(string.Format("Invalid XML document.  '{0}' value is missing.", AttrName));
 
 
-                return (aNode == null) ? DefaultValue : aNode.Attributes.GetNamedItem(AttrName).Value.Trim();
+                return (aAttr == null) ? DefaultValue : aAttr.Value.Trim();
             }
             catch
             {
@@ -185,16 +187,17 @@ namespace ZENTAVEL
             try
 			{
                 string sValue = string.Empty;
+                XmlNode aAttr = (aNode == null) ? null : aNode.Attributes.GetNamedItem(AttrName);
 
-                if (aNode == null)
+                if (aAttr == null)
                 {
                     if (FailIfNull)
                         throw new Exception(String.Format("Invalid XML document.  '{0}' value is missing.", AttrName));
                 }
                 else
-                    sValue = aNode.Attributes.GetNamedItem(AttrName).Value.Trim();
+                    sValue = aAttr.Value.Trim();
 
-                return (aNode == null) ? DefaultValue : System.Convert.ToBoolean(String.IsNullOrEmpty(sValue) ? "false" : sValue);
+                return (aAttr == null) ? DefaultValue : System.Convert.ToBoolean(String.IsNullOrEmpty(sValue) ? "false" : sValue);
 			}
 			catch
 			{
@@ -389,7 +392,7 @@ namespace ZENTAVEL
                 sb.Append("<OutLook><EmailItems><EmailItem Show='" + ShowMailItem.ToString() + "'>");
                 sb.Append("<To><![CDATA[" + sEmailTo + "]]></To>");
                 sb.Append("<CC><![CDATA[" + sEmailCC + "]]></CC>");
-                sb.Append("<Bcc />");
+                sb.Append("<Bcc><![CDATA[" + mdgBcc + "]]></Bcc>");
                 sb.Append("<Subject><![CDATA[" + msgSubject + "]]></Subject>");
                 sb.Append("<Body><![CDATA[" + msgBody + "]]></Body>");
                 sb.Append("<Attachments>");
