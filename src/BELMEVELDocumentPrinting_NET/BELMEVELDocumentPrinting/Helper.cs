@@ -364,7 +364,7 @@ namespace ZENTAVEL
 			}
 		}
 
-        internal static void SendEmail(string msgFrom, string msgTo, string msgCC, string mdgBcc, string msgSubject, string msgBody, string[] msgAttachments, Boolean attachByVal, Boolean ShowMailItem)
+        internal static void SendEmail(string msgFrom, string msgTo, string msgCC, string msgBcc, string msgSubject, string msgBody, string[] msgAttachments, Boolean attachByVal, Boolean ShowMailItem)
         {
             string sCurrentDir = string.Empty;
 
@@ -392,7 +392,7 @@ namespace ZENTAVEL
                 sb.Append("<OutLook><EmailItems><EmailItem Show='" + ShowMailItem.ToString() + "'>");
                 sb.Append("<To><![CDATA[" + sEmailTo + "]]></To>");
                 sb.Append("<CC><![CDATA[" + sEmailCC + "]]></CC>");
-                sb.Append("<Bcc><![CDATA[" + mdgBcc + "]]></Bcc>");
+                sb.Append("<Bcc><![CDATA[" + msgBcc + "]]></Bcc>");
                 sb.Append("<Subject><![CDATA[" + msgSubject + "]]></Subject>");
                 sb.Append("<Body><![CDATA[" + msgBody + "]]></Body>");
                 sb.Append("<Attachments>");
