@@ -48,7 +48,7 @@ namespace ZENTAVEL.Tests
             Assert.Equal("Invalid XML document.  'Absent' value is missing.", Assert.Throws<Exception>(() => Helper.GetXmlNodeValue(xmlDoc, "Doc/Absent", "Absent", true, string.Empty)).Message);
 
             Assert.False(Helper.GetXmlNodeValue(xmlDoc.SelectSingleNode("Doc/Empty"), "Empty", true, true));
-            Assert.True(Helper.GetXmlNodeValue((XmlNode)null, "Absent", false, true));
+            Assert.True(Helper.GetXmlNodeValue(null, "Absent", false, true));
             Assert.False(Helper.GetXmlAttrValue(oItem, "Off", true, true));
             Assert.True(Helper.GetXmlAttrValue(oItem, "On", true, false));
             Assert.Equal(42, Helper.GetXmlAttrValue(oItem, "Count", true, 0));

@@ -33,7 +33,7 @@ namespace ZENTAVEL
                     EmailExport.CloudEmail.Account = Helper.GetXmlAttrValue(oCloud, "Account", false, string.Empty);
                     EmailExport.CloudEmail.Password = Helper.GetXmlAttrValue(oCloud, "Password", false, string.Empty);
                     EmailExport.CloudEmail.Server = Helper.GetXmlAttrValue(oCloud, "Server", false, string.Empty);
-                    EmailExport.CloudEmail.Port = Helper.GetXmlAttrValue(oCloud, "Port", false, 587);
+                    EmailExport.CloudEmail.Port = Helper.GetXmlAttrValue(oCloud, "Port", false, EmailExport.CloudEmail.Port);
                     EmailExport.CloudEmail.Ssl = Helper.GetXmlAttrValue(oCloud, "Ssl", false, true);
                 }
 
